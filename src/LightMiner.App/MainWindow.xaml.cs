@@ -270,7 +270,7 @@ public partial class MainWindow : GlassWindow
                 bossOwnedWindows.Clear();
                 // Only visible children are recorded, so restoring does not reveal windows that
                 // were already hidden.
-                foreach (var child in OwnedWindows)
+                foreach (Window child in OwnedWindows)
                 {
                     if (!child.IsVisible) continue;
                     bossOwnedWindows.Add(child);

@@ -36,15 +36,15 @@ public partial class GlassDialog : GlassWindow
         string message,
         string caption,
         MessageBoxButton buttons = MessageBoxButton.OK,
-        MessageBoxImage image = MessageBoxImage.None)
+        MessageBoxImage icon = MessageBoxImage.None)
     {
         var application = Application.Current;
         // Callers on other threads are marshalled to the UI thread, because the dialog window must
         // be created there.
         if (application is not null && !application.Dispatcher.CheckAccess())
-            return application.Dispatcher.Invoke(() => Show(message, caption, buttons, image));
+            return application.Dispatcher.Invoke(() => Show(message, caption, buttons, icon));
 
-        var dialog = new GlassDialog(message, caption, buttons, image);
+        var dialog = new GlassDialog(message, caption, buttons, icon);
         // The owner is the active visible window if there is one, otherwise MainWindow.
         var owner = application?.Windows.OfType<Window>()
             .FirstOrDefault(window => window.IsActive && window.IsVisible)
