@@ -21,8 +21,8 @@ public sealed record KernelDefinition(string Name, string Executable, string Arg
 /// </summary>
 public sealed record MiningDefinitions(IReadOnlyList<CoinDefinition> Coins, IReadOnlyList<KernelDefinition> Kernels)
 {
-    public static MiningDefinitions Load(string? path = null) => JsonSerializer.Deserialize<MiningDefinitions>(
-        File.ReadAllText(path ?? Path.Combine(AppContext.BaseDirectory, "mining.json")),
+    public static MiningDefinitions Load() => JsonSerializer.Deserialize<MiningDefinitions>(
+        File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "mining.json")),
         new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
 
     /// <summary>
