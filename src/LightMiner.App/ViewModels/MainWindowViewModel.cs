@@ -227,7 +227,8 @@ public sealed class MainWindowViewModel : ObservableObject, IAsyncDisposable
     private async Task StartMiningAsync()
     {
         if (IsMining || cleared) return;
-        if (InstalledKernelService.Scan(Paths.MinerDirectory).Count == 0)
+        RefreshKernels();
+        if (KernelPackages.Count == 0)
         {
             KernelSetupRequested?.Invoke(this, EventArgs.Empty);
             return;

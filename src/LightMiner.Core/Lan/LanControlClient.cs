@@ -91,13 +91,14 @@ public sealed class LanControlClient : IDisposable
     private static IEnumerable<IPAddress> ProbeAddresses()
     {
         var configured = Environment.GetEnvironmentVariable("LIGHTMINER_LAN_SUBNET");
-        IEnumerable<(IPAddress Address, int PrefixLength)> subnets = string.IsNullOrWhiteSpace(configured)
+        var setting = string.IsNullOrWhiteSpace(configured) ? (IPNetwork?)null : IPNetwork.Parse(configured);
+        IEnumerable<(IPAddress Address, int PrefixLength)> subnets = setting is not { } subnet
             ? NetworkInterface.GetAllNetworkInterfaces()
                 .Where(adapter => adapter.OperationalStatus == OperationalStatus.Up && adapter.NetworkInterfaceType != NetworkInterfaceType.Loopback)
                 .SelectMany(adapter => adapter.GetIPProperties().UnicastAddresses)
                 .Where(unicast => unicast.Address.AddressFamily == AddressFamily.InterNetwork)
                 .Select(unicast => (unicast.Address, unicast.PrefixLength))
-            : [(IPNetwork.Parse(configured).BaseAddress, IPNetwork.Parse(configured).PrefixLength)];
+            : [(subnet.BaseAddress, subnet.PrefixLength)];
         var hosts = new SortedSet<uint>();
         foreach (var (address, prefixLength) in subnets)
         {
