@@ -210,12 +210,13 @@ public partial class KernelManagerWindow : GlassWindow, INotifyPropertyChanged
         try
         {
             var executable = await catalogService.DownloadAndImportAsync(uri, viewModel.Paths.MinerDirectory, progress, cancellation.Token);
-            if (isClosed) return;
-            viewModel.RefreshKernels(); RebuildEntries();
+            // As in OnInstall, the main view model is refreshed and the log written even if this
+            // window has closed.
+            viewModel.RefreshKernels(); if (!isClosed) RebuildEntries();
             // Uses the name of the executable's parent folder: ".../kernel-1.2/kernel.exe" gives
             // "kernel-1.2".
             var directory = Path.GetFileName(Path.GetDirectoryName(executable)!);
-            StatusText.Text = directory + " 已安装到本机。请返回主界面选择该版本进行测试；未修改在线清单。";
+            if (!isClosed) StatusText.Text = directory + " 已安装到本机。请返回主界面选择该版本进行测试；未修改在线清单。";
             viewModel.AddLog("手动下载内核安装完成：" + directory + "；未提供发布方校验码，请自行确认来源。", MinerLogSeverity.Warning);
         }
         catch (OperationCanceledException) { if (!isClosed) StatusText.Text = "手动下载已取消或超时，原有内核未受影响。"; }

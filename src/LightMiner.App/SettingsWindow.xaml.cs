@@ -144,16 +144,24 @@ public partial class SettingsWindow : GlassWindow
         // The path sits inside a single-quoted PowerShell string, where '' stands for one literal
         // quote.
         var path = viewModel.Paths.MinerDirectory.Replace("'", "''", StringComparison.Ordinal);
-        // The "runas" verb asks for elevation, which Add-MpPreference needs.
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+        // The "runas" verb asks for elevation, which Add-MpPreference needs. Declining that prompt
+        // makes Process.Start throw.
+        try
         {
-            FileName = "powershell.exe",
-            Arguments = "-NoProfile -NonInteractive -ExecutionPolicy Bypass -Command "
-                        + $"\"Add-MpPreference -ExclusionPath '{path}'\"",
-            UseShellExecute = true,
-            Verb = "runas",
-            WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden
-        });
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+            {
+                FileName = "powershell.exe",
+                Arguments = "-NoProfile -NonInteractive -ExecutionPolicy Bypass -Command "
+                            + $"\"Add-MpPreference -ExclusionPath '{path}'\"",
+                UseShellExecute = true,
+                Verb = "runas",
+                WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden
+            });
+        }
+        catch (Exception exception)
+        {
+            GlassDialog.Show("添加排除项失败：" + exception.Message, "轻放矿工", icon: MessageBoxImage.Error);
+        }
     }
 
     private async void OnClearPersonalData(object sender, RoutedEventArgs e)
