@@ -110,7 +110,7 @@ public class KernelManagerTests : IDisposable
     [Fact]
     public void BuildPutsUpdatesFirstAndComparesVersionsAsNumbers()
     {
-        static InstalledKernelPackage Installed(string name, string version) => new($"{name}-{version}", name, version, "", "");
+        static InstalledKernelPackage Installed(string name, string version) => new($"{name}-{version}", name, version, "");
         MinerCatalogItem Online(string name, string version) => new() { Name = name, Version = version };
 
         var entries = KernelManagerEntry.Build(

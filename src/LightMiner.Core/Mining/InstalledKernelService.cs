@@ -5,7 +5,7 @@ namespace LightMiner.Core.Mining;
 /// <summary>
 /// One installed kernel version: the folder "&lt;name&gt;-&lt;version&gt;" under MinerDirectory.
 /// </summary>
-public sealed record InstalledKernelPackage(string DirectoryName, string Name, string Version, string DirectoryPath, string ExecutablePath);
+public sealed record InstalledKernelPackage(string DirectoryName, string Name, string Version, string DirectoryPath);
 
 public static partial class InstalledKernelService
 {
@@ -16,9 +16,9 @@ public static partial class InstalledKernelService
         foreach (var directory in Directory.EnumerateDirectories(minerDirectory))
         {
             var directoryName = Path.GetFileName(directory);
-            var executable = Directory.EnumerateFiles(directory, "*.exe").FirstOrDefault();
-            if (executable is not null && TrySplitName(directoryName, out var name, out var version))
-                packages.Add(new InstalledKernelPackage(directoryName, name, version, directory, executable));
+            // Only a folder that holds a kernel program counts as installed.
+            if (Directory.EnumerateFiles(directory, "*.exe").Any() && TrySplitName(directoryName, out var name, out var version))
+                packages.Add(new InstalledKernelPackage(directoryName, name, version, directory));
         }
         return [.. packages.OrderBy(package => package.DirectoryName, StringComparer.OrdinalIgnoreCase)];
     }
