@@ -37,7 +37,7 @@ public partial class GpuTuningWindow : GlassWindow
 
     private async void OnApply(object sender, RoutedEventArgs e)
     {
-        var validationErrors = new List<string>();
+        var applyErrors = new List<string>();
         foreach (var row in rows)
         {
             // A blank fan means no fan change; 0 is accepted separately from the 30–100 range.
@@ -96,7 +96,7 @@ public partial class GpuTuningWindow : GlassWindow
             }
             catch (Exception ex)
             {
-                validationErrors.Add(ex.Message);
+                applyErrors.Add(ex.Message);
             }
         }
         finally
@@ -107,9 +107,9 @@ public partial class GpuTuningWindow : GlassWindow
         // Settings are saved even when the batch failed. DialogResult is set only on success, so
         // the window stays open after an error.
         viewModel.PersistSettings();
-        if (validationErrors.Count > 0)
+        if (applyErrors.Count > 0)
         {
-            GlassDialog.Show(string.Join(Environment.NewLine, validationErrors), "轻放矿工",
+            GlassDialog.Show(string.Join(Environment.NewLine, applyErrors), "轻放矿工",
                 icon: MessageBoxImage.Warning);
             return;
         }
