@@ -251,8 +251,8 @@ public partial class MainWindow : GlassWindow
     private void PollBossKey()
     {
         // The high bit means the key is down right now; both keys must be held.
-        var chordPressed = (GetAsyncKeyState(0x51) & 0x8000) != 0 &&
-                           (GetAsyncKeyState(0x46) & 0x8000) != 0;
+        var chordPressed = (GetAsyncKeyState((int)System.Windows.Forms.Keys.Q) & 0x8000) != 0 &&
+                           (GetAsyncKeyState((int)System.Windows.Forms.Keys.F) & 0x8000) != 0;
         // Acts only on the press edge, so holding the chord does not toggle every 40 ms. Restoring
         // works even if the hotkey was switched off while hidden, so the window cannot be
         // stranded.
