@@ -70,7 +70,7 @@ public partial class GlassDialog : GlassWindow
     /// </summary>
     private void ConfigureIcon(MessageBoxImage image)
     {
-        (string Glyph, string ColorKey) = image switch
+        var (glyph, colorKey) = image switch
         {
             MessageBoxImage.Error => ("!", "DangerBrush"),
             MessageBoxImage.Warning => ("!", "WarningBrush"),
@@ -78,9 +78,9 @@ public partial class GlassDialog : GlassWindow
             MessageBoxImage.Information => ("i", "BrandBrush"),
             _ => ("i", "BrandBrush")
         };
-        DialogIcon.Text = Glyph;
-        DialogIcon.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, ColorKey);
-        if (TryFindResource(ColorKey) is SolidColorBrush brush)
+        DialogIcon.Text = glyph;
+        DialogIcon.SetResourceReference(Control.ForegroundProperty, colorKey);
+        if (TryFindResource(colorKey) is SolidColorBrush brush)
             DialogIcon.Foreground = brush;
     }
 

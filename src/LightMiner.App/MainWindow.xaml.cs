@@ -18,7 +18,7 @@ public partial class MainWindow : GlassWindow
     private readonly DispatcherTimer bossKeyTimer = new() { Interval = TimeSpan.FromMilliseconds(40) };
     [DllImport("user32.dll")]
     private static extern short GetAsyncKeyState(int virtualKey);
-    private readonly System.Collections.Generic.List<Window> bossOwnedWindows = [];
+    private readonly List<Window> bossOwnedWindows = [];
     private readonly DispatcherTimer logScrollTimer;
     private readonly DispatcherTimer logStatusTimer;
     private bool forceClose;
