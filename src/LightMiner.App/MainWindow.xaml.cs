@@ -179,7 +179,6 @@ public partial class MainWindow : GlassWindow
                 "挖矿仍在运行。退出会停止内核，确定退出吗？", "轻放矿工",
                 MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
         {
-            e.Cancel = true;
             return;
         }
         await ShutdownAndCloseAsync();
